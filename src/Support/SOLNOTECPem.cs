@@ -51,20 +51,15 @@ namespace SOLNOTEC.Support
 
     private static X509Certificate2 fullFramework(byte[] certificateBytes, RSAParameters parameters, Action<string> onConsole)
     {
+      // netstandard2.0 lacks CopyWithPrivateKey, so it is reached by reflection through the type
+      // System.Core forwards. It returns a copy of the certificate bound to the key.
       var net = System.Reflection.Assembly.Load("System.Core");
-      var signedCms = net.GetType("System.Security.Cryptography.Pkcs.SignedCms", true);
-      var contentInfo = net.GetType("System.Security.Cryptography.Pkcs.ContentInfo", true);
+      var extensions = net.GetType("System.Security.Cryptography.X509Certificates.RSACertificateExtensions", true);
       var rsa = RSA.Create();
 
       rsa.ImportParameters(parameters);
 
-      var cms = Activator.CreateInstance(signedCms);
-
-      signedCms.GetProperty("ContentType").SetValue(cms, "1.2.840.113549.1.7.1");
-      signedCms.GetMethod("Decode", new[] { contentInfo }).Invoke(cms, new [] { Activator.CreateInstance(contentInfo, new object[] { certificateBytes }) });
-      signedCms.GetMethod("SignHash", new[] { typeof(AsymmetricAlgorithm) }).Invoke(cms, new object[] { rsa });
-      
-      var certificate = new X509Certificate2((byte[])signedCms.GetMethod("Encode", Type.EmptyTypes).Invoke(cms, null), "1.2.840.113549.1.7.1", X509KeyStorageFlags.Exportable);
+      var certificate = (X509Certificate2)extensions.GetMethod("CopyWithPrivateKey", new[] { typeof(X509Certificate2), typeof(RSA) }).Invoke(null, new object[] { new X509Certificate2(certificateBytes), rsa });
 
       if (onConsole != null) onConsole(string.Format("x509: Subject={0}, HasPrivateKey={1}", certificate.Subject, certificate.HasPrivateKey));
 
@@ -167,6 +162,83 @@ namespace SOLNOTEC.Support
       public DerReader(byte[] value)
       {
         data = value;
+      }
+    }
+  }
+  public static partial class SOLNOTECPem
+  {
+    private sealed partial class DerReader
+    {
+      /// <summary>
+      /// Reads a header with this tag and enters it; the next read is its first content byte.
+      /// </summary>
+      public void seq(int tag)
+      {
+        header(tag);
+      }
+
+      /// <summary>
+      /// Reads an INTEGER and drops its leading 0x00 sign byte, as RSAParameters expects.
+      /// </summary>
+      public byte[] bytes()
+      {
+        var value = read(2);
+
+        if (value.Length < 2 || value[0] != 0) return value;
+
+        var unsigned = new byte[value.Length - 1];
+
+        Buffer.BlockCopy(value, 1, unsigned, 0, unsigned.Length);
+
+        return unsigned;
+      }
+
+      public void skip()
+      {
+        // The length is read first: in offset += header(-1) the old offset would be used.
+        var length = header(-1);
+
+        offset += length;
+      }
+
+      public byte[] read(int tag)
+      {
+        var length = header(tag);
+        var value = new byte[length];
+
+        Buffer.BlockCopy(data, offset, value, 0, length);
+        offset += length;
+
+        return value;
+      }
+
+      /// <summary>
+      /// Reads tag and length (short or long form) and returns the length. A tag below zero
+      /// matches any tag.
+      /// </summary>
+      private int header(int tag)
+      {
+        if (offset + 2 > data.Length) throw new FormatException("DER: truncated header");
+        if (tag >= 0 && data[offset] != tag) throw new FormatException(string.Format("DER: expected tag 0x{0:X2}, found 0x{1:X2}", tag, data[offset]));
+
+        offset++;
+
+        long length = data[offset++];
+
+        if (length > 0x7F)
+        {
+          var count = (int)length & 0x7F;
+
+          if (count == 0 || count > 4 || offset + count > data.Length) throw new FormatException("DER: bad length");
+
+          length = 0;
+
+          for (var i = 0; i < count; i++) length = (length << 8) | data[offset++];
+        }
+
+        if (length > data.Length - offset) throw new FormatException("DER: length runs past the data");
+
+        return (int)length;
       }
     }
   }
@@ -578,6 +650,37 @@ namespace SOLNOTEC.Support
     private void run(object state)
     {
       attempt(true);
+    }
+  }
+  public partial class SOLNOTECPolling
+  {
+    private sealed partial class ScopeHolder
+    {
+      /// <summary>
+      /// Marks the scope busy from now while the task runs, so recover can tell a stuck poll.
+      /// </summary>
+      public void onDequeued(Action task)
+      {
+        Volatile.Write(ref scopeState.startedTick, Environment.TickCount);
+        Volatile.Write(ref scopeState.busy, 1);
+
+        try
+        {
+          task();
+        }
+        finally
+        {
+          Volatile.Write(ref scopeState.busy, 0);
+        }
+      }
+    }
+
+    private sealed partial class TimerContext
+    {
+      public void elapsed()
+      {
+        owner.fire(generation);
+      }
     }
   }
   public class SOLNOTECProto

@@ -246,9 +246,10 @@ namespace SOLNOTEC.SDK.Host
 			GetLicense ().setBundle (Settings.licenseBundle);
 			isLicensed = GetLicense ().isLicensed;
 			GetLicense ().onLicensed = onLicenseInspection;
+			nd.addString ("licensekey", "p_l_k", "w_h_d_l_k", "", false, false);
 		}
 		//	___________________________________________________________________________________________________________
-		public override void onEnd (bool reset)
+		public override void onEnd (bool reset = false)
 		{
 			onConsole?.Invoke ($"...onEnd, reset={reset}, islicensed={isLicensed}");
 
@@ -293,7 +294,7 @@ namespace SOLNOTEC.SDK.Host
 		}
 
 		//	___________________________________________________________________________________________________________
-		protected void establishConfiguration (DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func)
+		protected override void establishConfiguration (DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func)
 		{
 			onConsole?.Invoke ("...establishConfiguration");
 
