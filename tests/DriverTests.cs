@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Threading;
 using MQTTnet.Protocol;
+using MQTTnet.Server;
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Device;
 using Xunit;
@@ -64,6 +65,22 @@ public class DriverTests
 	}
 
 	[Fact]
+	public void DisposeDisconnectsAndRemovesTheLinks ()
+	{
+		using var broker = new Broker ();
+		var driver = new Driver ();
+		driver.Apply (Broker (broker));
+		Assert.True (Driver.WaitFor (() => !broker.Connects.IsEmpty, 10));
+		Thread.Sleep (500);
+
+		driver.Dispose ();
+
+		Assert.True (Driver.WaitFor (() => !broker.Disconnects.IsEmpty, 10));
+		Assert.Equal (MqttClientDisconnectType.Clean, broker.Disconnects.Single ());
+		Assert.Empty (driver.Commands);
+	}
+
+	[Fact]
 	public void BrokerRefusalAndUnknownHostReachTheDriver ()
 	{
 		Driver.Debugging (true);
@@ -74,7 +91,8 @@ public class DriverTests
 			driver.Apply (Broker (broker, ("Username", "user"), ("Password", "wrong")));
 			Assert.True (Driver.WaitFor (() => Driver.Seen ().Contains ("wildcardmqttpublish:onRefused"), 10));
 
-			driver.Apply (("BrokerHostName", "no-such-broker.invalid"));
+			// A label over 63 characters fails in the resolver itself: no query leaves the machine.
+			driver.Apply (("BrokerHostName", new string ('x', 64) + ".invalid"));
 			Assert.True (Driver.WaitFor (() => Driver.Seen ().Contains ("wildcardmqttpublish:onInvalidAddress"), 20));
 		}
 		finally

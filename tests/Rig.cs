@@ -67,6 +67,7 @@ public sealed class Broker : IDisposable
 	public readonly int Port;
 	public readonly ConcurrentQueue<(string client, string user, string password)> Connects = new ();
 	public readonly ConcurrentQueue<(string topic, string message, MqttQualityOfServiceLevel qos, bool retain)> Messages = new ();
+	public readonly ConcurrentQueue<MqttClientDisconnectType> Disconnects = new ();
 	readonly string password;
 	MqttServer server;
 
@@ -88,6 +89,11 @@ public sealed class Broker : IDisposable
 		server.InterceptingPublishAsync += e =>
 		{
 			Messages.Enqueue ((e.ApplicationMessage.Topic, System.Text.Encoding.UTF8.GetString (System.Buffers.BuffersExtensions.ToArray (e.ApplicationMessage.Payload)), e.ApplicationMessage.QualityOfServiceLevel, e.ApplicationMessage.Retain));
+			return Task.CompletedTask;
+		};
+		server.ClientDisconnectedAsync += e =>
+		{
+			Disconnects.Enqueue (e.DisconnectType);
 			return Task.CompletedTask;
 		};
 		server.StartAsync ().Wait ();
