@@ -121,8 +121,8 @@ namespace SOLNOTEC.Support
       var dq = reader.bytes();
       var inverseQ = reader.bytes();
       // RSAParameters wants D as long as the modulus and the CRT values half as long. DER drops
-      // leading zero bytes, so short values are padded back. For a 256-byte modulus, halfLength is
-      // 128; for 257 bytes (with a sign byte) it is 129.
+      // leading zero bytes, so short values are padded back. bytes() has dropped the sign byte, so
+      // a 2048-bit key gives a 256-byte modulus and a halfLength of 128.
       var halfLength = (modulus.Length + 1) / 2;
 
       return new RSAParameters
