@@ -37,17 +37,17 @@ namespace SOLNOTEC.SDK.Device
 			values = new string [number] [];
 		}
 
-		protected SOLNOTECListButtonsDevice avh ()
+		protected SOLNOTECListButtonsDevice GetDevice ()
 		{
 			return device;
 		}
 
-		protected ICPLLCOwner dyn ()
+		protected ICPLLCOwner GetOwner ()
 		{
 			return owner;
 		}
 
-		protected CPLLCSDKDeviceSettings dyo ()
+		protected CPLLCSDKDeviceSettings GetSettings ()
 		{
 			return owner.Settings;
 		}
@@ -63,7 +63,7 @@ namespace SOLNOTEC.SDK.Device
 		/// </summary>
 		public void establishAttributes (DelegateDataDrivenConfigurationController.ApplyConfigurationItemValuesFunc func)
 		{
-			onConsole?.Invoke ($"{avh ().Name} | establishAttributes \"{item}\" for {number} links");
+			onConsole?.Invoke ($"{GetDevice ().Name} | establishAttributes \"{item}\" for {number} links");
 
 			addAttributes?.Invoke ();
 			for (int i = 1; i <= number; i++)
@@ -89,9 +89,9 @@ namespace SOLNOTEC.SDK.Device
 
 		protected virtual CPLLCSDKExtensionUIButtonList newList (string item, int number)
 		{
-			onConsole?.Invoke ($"{avh ().Name} | Create {nameof (CPLLCSDKExtensionUIButtonList)} \"{item}\" for {number} links");
+			onConsole?.Invoke ($"{GetDevice ().Name} | Create {nameof (CPLLCSDKExtensionUIButtonList)} \"{item}\" for {number} links");
 
-			return new CPLLCSDKExtensionUIButtonList (dyn (), item, number);
+			return new CPLLCSDKExtensionUIButtonList (GetOwner (), item, number);
 		}
 
 		//	___________________________________________________________________________________________________________
@@ -127,7 +127,7 @@ namespace SOLNOTEC.SDK.Device
 
 		private void pressed (int link)
 		{
-			onConsole?.Invoke ($"{avh ().Name} | pressed {item} {link}");
+			onConsole?.Invoke ($"{GetDevice ().Name} | pressed {item} {link}");
 
 			try
 			{
@@ -160,7 +160,7 @@ namespace SOLNOTEC.SDK.Device
 		//	___________________________________________________________________________________________________________
 		public void Dispose ()
 		{
-			onConsole?.Invoke ($"{avh ().Name} | Dispose \"{item}\"");
+			onConsole?.Invoke ($"{GetDevice ().Name} | Dispose \"{item}\"");
 
 			_list?.Dispose ();
 		}

@@ -23,11 +23,10 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         protected override Extension.CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
-            onConsole?.Invoke($"{avh().Name} | Create {nameof(Extension.CPLLCSDKExtensionUIListInterlock)} \"{item}\" for {number} links");
+            onConsole?.Invoke($"{GetDevice().Name} | Create {nameof(Extension.CPLLCSDKExtensionUIListInterlock)} \"{item}\" for {number} links");
             // Building the interlock subclass keeps the stored list castable for Current and
-            // setMode; a plain button list would make both silently do nothing. The literal 100 is
-            // passed through as given.
-            return new Extension.CPLLCSDKExtensionUIListInterlock(dyn(), dyo().coverType, 0x0064/*=100*/, item, number);
+            // setMode; a plain button list would make both silently do nothing.
+            return new Extension.CPLLCSDKExtensionUIListInterlock(GetOwner(), GetSettings().coverType, 100, item, number);
         }
 
         /// <summary>
@@ -39,7 +38,7 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         public void setMode(string mode)
         {
-            onConsole?.Invoke(avh().Name + " | set mode " + mode);
+            onConsole?.Invoke(GetDevice().Name + " | set mode " + mode);
             (this._list as Extension.CPLLCSDKExtensionUIListInterlock)?.setMode(mode);
         }
 
