@@ -277,7 +277,7 @@ namespace SOLNOTEC.Support
     /// Scopes passed to release are recorded here, and from then on key() maps them to the shared
     /// queue. The table holds these scopes weakly.
     /// </summary>
-    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<object, object> ones = new System.Runtime.CompilerServices.ConditionalWeakTable<object, object>();
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<object, object> released = new System.Runtime.CompilerServices.ConditionalWeakTable<object, object>();
     private readonly object guard = new object();
     private SOLNOTECTimer timer;
     private int version;
@@ -370,25 +370,25 @@ namespace SOLNOTEC.Support
     {
       object key;
 
-      return (value != null && !ones.TryGetValue(value, out key)) ? value : sharedKey;
+      return (value != null && !released.TryGetValue(value, out key)) ? value : sharedKey;
     }
 
     /// <summary>
     /// Callers already hold the process lock, and the lock is re-entrant, so nested calls from
     /// Enqueue and recover are allowed.
     /// </summary>
-    private static ScopeState device(object scope)
+    private static ScopeState stateOf(object scope)
     {
       lock (process)
       {
-        var device = new ScopeHolder();
+        var holder = new ScopeHolder();
         var key = SOLNOTECPolling.key(scope);
 
-        if (pool.TryGetValue(key, out device.scopeState)) return device.scopeState;
+        if (pool.TryGetValue(key, out holder.scopeState)) return holder.scopeState;
 
-        device.scopeState = new ScopeState();
+        holder.scopeState = new ScopeState();
 
-        var wasand = ambient;
+        var was = ambient;
 
         // The queue is built with ambient set to the scope, which lets the queue see the scope.
         // The finally block restores the caller's value.
@@ -396,18 +396,18 @@ namespace SOLNOTEC.Support
 
         try
         {
-          device.scopeState.queue = new PCQueue<Action>("Poll", System.Threading.ThreadPriority.BelowNormal, 1000);
+          holder.scopeState.queue = new PCQueue<Action>("Poll", System.Threading.ThreadPriority.BelowNormal, 1000);
         }
         finally
         {
-          ambient = wasand;
+          ambient = was;
         }
 
         // The holder exists only to supply this dequeue callback for the new state.
-        device.scopeState.queue.onDequeued = device.onDequeued;
-        pool[key] = device.scopeState;
+        holder.scopeState.queue.onDequeued = holder.onDequeued;
+        pool[key] = holder.scopeState;
 
-        return device.scopeState;
+        return holder.scopeState;
       }
     }
 
@@ -415,7 +415,7 @@ namespace SOLNOTEC.Support
     {
       lock (process)
       {
-        return device(scope).queue.TryEnqueue(task);
+        return stateOf(scope).queue.TryEnqueue(task);
       }
     }
 
@@ -426,16 +426,16 @@ namespace SOLNOTEC.Support
       lock (process)
       {
         object one;
-        if (!ones.TryGetValue(scope, out one)) ones.Add(scope, sharedKey);
+        if (!released.TryGetValue(scope, out one)) released.Add(scope, sharedKey);
 
-        ScopeState device;
+        ScopeState state;
 
         // Only scopes that own their own queue are removed. A scope already mapped to the shared
         // key returns here.
-        if (!pool.TryGetValue(scope, out device)) return;
+        if (!pool.TryGetValue(scope, out state)) return;
 
         pool.Remove(scope);
-        device.queue.Stop(false);
+        state.queue.Stop(false);
       }
     }
 
@@ -444,22 +444,22 @@ namespace SOLNOTEC.Support
       lock (process)
       {
         var key = SOLNOTECPolling.key(scope);
-        ScopeState device;
+        ScopeState state;
 
-        if (!pool.TryGetValue(key, out device) || Volatile.Read(ref device.busy)==0) return false;
+        if (!pool.TryGetValue(key, out state) || Volatile.Read(ref state.busy)==0) return false;
         // TickCount wraps around, but unchecked int subtraction still gives the right elapsed time
         // for spans up to about 24 days.
-        if ((Environment.TickCount - Volatile.Read(ref device.startedTick)) / 1000 < stuckSeconds) return false;
+        if ((Environment.TickCount - Volatile.Read(ref state.startedTick)) / 1000 < stuckSeconds) return false;
 
         pool.Remove(key);
         
-        var fresh = SOLNOTECPolling.device(scope);
+        var fresh = stateOf(scope);
 
         Action task;
 
-        while (device.queue.TryTake(out task)) fresh.queue.TryEnqueue(task);
+        while (state.queue.TryTake(out task)) fresh.queue.TryEnqueue(task);
 
-        device.queue.Stop(false);
+        state.queue.Stop(false);
 
         return true;
       }
@@ -545,7 +545,7 @@ namespace SOLNOTEC.Support
 
       context.generation = version;
       
-      timer = new SOLNOTECTimer(new SOLNOTECTimer.onElapsed(context.elapsed), delay, true, false);
+      timer = new SOLNOTECTimer(context.elapsed, delay, true, false);
 
       return context.generation;
     }
@@ -881,7 +881,7 @@ namespace SOLNOTEC.Support
     public List<SOLNOTECProto> messages(int field)
     {
       var result = new List<SOLNOTECProto>();
-      var each = new List<object>();
+      List<object> each;
 
       if (map.TryGetValue(field, out each))
         foreach (var value in each)
@@ -901,7 +901,7 @@ namespace SOLNOTEC.Support
     public List<ulong> numbers(int field)
     {
       var result = new List<ulong>();
-      var each = new List<object>();
+      List<object> each;
 
       if (!map.TryGetValue(field, out each)) return result;
 
@@ -909,9 +909,7 @@ namespace SOLNOTEC.Support
       {
         if (value is ulong)
         {
-          var v = (ulong)value;
-
-          result.Add(v);
+          result.Add((ulong)value);
           
           continue;
         }
