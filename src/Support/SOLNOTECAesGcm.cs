@@ -17,13 +17,13 @@ namespace SOLNOTEC.Support
 			using (ICryptoTransform e = aes.CreateEncryptor ())
 			{
 				// The hash key H is AES of a zero block.
-				byte [] h192 = encBlock (e, new byte [tagLength]);
+				byte [] h = encBlock (e, new byte [tagLength]);
 
 				byte [] j0 = j0_96 (iv);
 				// The counter starts at J0+1 for the data; J0 itself only masks the tag.
 				byte [] cipher = ctr32 (e, j0, plain ?? new byte [0]);
 				byte [] ekj0 = encBlock (e, j0);
-				byte [] s = ghash (h192, aad ?? new byte [0], cipher);
+				byte [] s = ghash (h, aad ?? new byte [0], cipher);
 
 				byte [] outp = new byte [cipher.Length + tagLength];
 				for (int i = 0; i < tagLength; i++)
@@ -46,14 +46,14 @@ namespace SOLNOTEC.Support
 			using (Aes aes = create (key))
 			using (ICryptoTransform e = aes.CreateEncryptor ())
 			{
-				byte [] h192 = encBlock (e, new byte [tagLength]);
+				byte [] h = encBlock (e, new byte [tagLength]);
 
 				byte [] j0 = j0_96 (iv);
 				byte [] cipher = new byte [cipherAndTag.Length - tagLength];
 				Buffer.BlockCopy (cipherAndTag, 0, cipher, 0, cipher.Length);
 
 				byte [] ekj0 = encBlock (e, j0);
-				byte [] s = ghash (h192, aad ?? new byte [0], cipher);
+				byte [] s = ghash (h, aad ?? new byte [0], cipher);
 
 				// The whole tag is compared without stopping early, and the data is decrypted only
 				// if it matches; a mismatch returns null.
@@ -121,9 +121,9 @@ namespace SOLNOTEC.Support
 			return outp;
 		}
 
-		private static byte [] ghash (byte [] h192, byte [] aad, byte [] cipher)
+		private static byte [] ghash (byte [] h, byte [] aad, byte [] cipher)
 		{
-			ulong h64H = read64 (h192, 0), h64L = read64 (h192, 8);
+			ulong hH = read64 (h, 0), hL = read64 (h, 8);
 			ulong yH = 0, yL = 0;
 
 			foreach (byte [] ch in new byte [] [] { aad, cipher })
@@ -136,7 +136,7 @@ namespace SOLNOTEC.Support
 
 					yH ^= read64 (block, 0);
 					yL ^= read64 (block, 8);
-					mul128 (ref yH, ref yL, h64H, h64L);
+					mul128 (ref yH, ref yL, hH, hL);
 				}
 			}
 
@@ -145,7 +145,7 @@ namespace SOLNOTEC.Support
 			yH ^= (ulong) aad.Length * 8;
 			yL ^= (ulong) cipher.Length * 8;
 
-			mul128 (ref yH, ref yL, h64H, h64L);
+			mul128 (ref yH, ref yL, hH, hL);
 
 			byte [] outp = new byte [tagLength];
 			write64 (yH, outp, 0);
@@ -155,7 +155,7 @@ namespace SOLNOTEC.Support
 
 		private static void mul128 (ref ulong xH, ref ulong xL, ulong yH, ulong yL)
 		{
-			ulong xx0 = 0, xx1 = 0;
+			ulong zH = 0, zL = 0;
 			ulong vH = yH, vL = yL;
 
 			for (int i = 0; i < 128; i++)
@@ -164,8 +164,8 @@ namespace SOLNOTEC.Support
 				// order.
 				if ((i < 64) ? ((xH >> (63 - i)) & 1UL) == 1 : ((xL >> (127 - i)) & 1UL) == 1)
 				{
-					xx0 ^= vH;
-					xx1 ^= vL;
+					zH ^= vH;
+					zL ^= vL;
 				}
 
 				ulong lsb = vL & 1UL;
@@ -176,8 +176,8 @@ namespace SOLNOTEC.Support
 					vH ^= 0xe100000000000000UL;
 			}
 
-			xH = xx0;
-			xL = xx1;
+			xH = zH;
+			xL = zL;
 		}
 
 		private static ulong read64 (byte [] bytes, int index)
