@@ -86,7 +86,7 @@ namespace SOLNOTEC.SDK.Host
 
 			// Passing true marks the object as disposing, so no relink or pending timeout callback
 			// can start link again.
-			postInitializeCalled (true);
+			endRelink (true);
 			SOLNOTECPolling.release (this);
 
 			base.Dispose ();
@@ -123,7 +123,7 @@ namespace SOLNOTEC.SDK.Host
 
 				// Captured so a timeout belonging to a cycle that linkDone or Dispose has since
 				// ended runs nothing.
-				int Generation = linkSeq;
+				int generation = linkSeq;
 
 				bool isCreated = linkPoll == null;
 				if (isCreated)
@@ -135,16 +135,16 @@ namespace SOLNOTEC.SDK.Host
 				}
 				linkPoll.onTimedout = () =>
 				{
-					onConsole?.Invoke ($"...relink-timedout, seq={Generation}");
+					onConsole?.Invoke ($"...relink-timedout, seq={generation}");
 
 					lock (linkThreadLock)
 					{
-						if (disposing || Generation != linkSeq)
+						if (disposing || generation != linkSeq)
 							return;
-						// Recorded so linkAgain and postInitializeCalled can tell a call made from
+						// Recorded so linkAgain and endRelink can tell a call made from
 						// inside the running link action.
 						linkThread = Thread.CurrentThread;
-						linkThreadSeq = Generation;
+						linkThreadSeq = generation;
 					}
 
 					// link runs outside the lock, so it may call linkAgain or linkDone without
@@ -170,7 +170,7 @@ namespace SOLNOTEC.SDK.Host
 		{
 			onConsole?.Invoke ("...relink done");
 
-			postInitializeCalled (false);
+			endRelink (false);
 		}
 
 		/// <summary>
@@ -178,9 +178,9 @@ namespace SOLNOTEC.SDK.Host
 		/// takes the poller out under the lock but disposes it outside, because its callbacks also
 		/// take this lock.
 		/// </summary>
-		private void postInitializeCalled (bool isDisposing)
+		private void endRelink (bool isDisposing)
 		{
-			onConsole?.Invoke ($"...postInitializeCalled, disposing={isDisposing}");
+			onConsole?.Invoke ($"...endRelink, disposing={isDisposing}");
 
 			SOLNOTECPolling poll;
 			lock (linkThreadLock)
@@ -311,18 +311,18 @@ namespace SOLNOTEC.SDK.Host
 
 		public ConfigurationItemErrors handleApplyConfigurationItemsReturn ()
 		{
-			onConsole?.Invoke ($"...handleApplyConfigurationItemsReturn, roAction={linkTryAgain}");
+			onConsole?.Invoke ($"...handleApplyConfigurationItemsReturn, linkTryAgain={linkTryAgain}");
 
 			// While a relink is pending, "m-get" errors are dropped so a Get does not report a
 			// failure that the retry may clear.
 			if (linkTryAgain)
 			{
-				bool postInitialize;
+				bool relinkPending;
 				lock (linkThreadLock)
 				{
-					postInitialize = linkPoll != null;
+					relinkPending = linkPoll != null;
 				}
-				if (postInitialize)
+				if (relinkPending)
 				{
 					var removing = new System.Collections.Generic.List<string> ();
 					// Keys are collected first because removing from eDict while enumerating it

@@ -298,7 +298,7 @@ namespace SOLNOTEC.SDK.Wildcard.MQTTPublish
 		private void tcpDisconnected ()
 		{
 			// The delay is fixed at 45; each disconnect replaces any pending timer.
-			onConsole?.Invoke ($"...wildcardmqttpublish:tcpDisconnected, try in {45} s");
+			onConsole?.Invoke ("...wildcardmqttpublish:tcpDisconnected, try in 45 s");
 
 			lock (pingLock)
 			{
